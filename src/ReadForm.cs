@@ -2274,17 +2274,19 @@ namespace epubfilereader
 
 		private string cmpallstringfrom(String exeFilePath)
 		{
+			if (Path.DirectorySeparatorChar == '/')
+				return cutter(exeFilePath).Replace("file://","");
 			return cutter(exeFilePath).Replace("file:///","").Replace("/",@"\");
 		}
 		
 		private string cmpallstringto(String dirpath, String exeFilePath)
 		{
-			return String.Format("file:///{0}\\{1}", dirpath, exeFilePath).Replace(@"\","/");
+			return String.Format("file:///{0}\\{1}", dirpath.TrimStart('/'), exeFilePath).Replace(@"\","/");
 		}
 		
 		private string cmpallstringto(String exeFilePath)
 		{
-			return ("file:///" + exeFilePath).Replace(@"\","/");
+			return ("file:///" + exeFilePath.TrimStart('/')).Replace(@"\","/");
 		}
 
 		private string maketemppath()
