@@ -2320,7 +2320,7 @@ namespace epubfilereader
 					{
 						for (Char p='A'; p<='Z';p++)
 						{
-							byte q = (byte)((p - 'A') + 41);
+							String q = ((int)p).ToString("X2");
 							exeFilePath = ( exeFilePath.Replace("%"+Convert.ToString(q),Convert.ToString(p)) );
 						}
 
@@ -2328,7 +2328,7 @@ namespace epubfilereader
 						{
 							for (char p='a';p<='z';p++)
 							{
-								byte q = (byte)((p - 'a') + 61);
+								String q = ((int)p).ToString("X2");
 								exeFilePath = ( exeFilePath.Replace("%"+Convert.ToString(q),Convert.ToString(p)) );
 							}
 
@@ -2336,7 +2336,7 @@ namespace epubfilereader
 							{
 								for (char p='0';p<='9';p++)
 								{
-									byte q = (byte)((p - '0') + 30);
+									String q = ((int)p).ToString("X2");
 									exeFilePath = ( exeFilePath.Replace("%"+Convert.ToString(q),Convert.ToString(p)) );
 								}
 								return exeFilePath;
