@@ -96,6 +96,18 @@ namespace epubfilereader.Tests
 		public WebBrowser Browser { get { return Get<WebBrowser>("webBrowser1"); } }
 		public string Url { get { return Browser.Url.ToString(); } }
 
+		//	The URL of a file of the open book's OEBPS folder.
+		public string Page(string file)
+		{
+			return "file://" + Get<string>("ftempfile") + "/OEBPS/" + file;
+		}
+
+		public void Show(string url)
+		{
+			Browser.Url = new Uri(url);
+			Settle();
+		}
+
 		//	Lets the posted browser events and the message boxes run.
 		public void Settle()
 		{
@@ -148,7 +160,7 @@ namespace epubfilereader.Tests
 			using (ZipFile zip = new ZipFile())
 			{
 				foreach (KeyValuePair<string, string> file in files)
-					zip.AddEntry(file.Key, file.Value);
+					zip.AddEntry(file.Key, System.Text.Encoding.ASCII.GetBytes(file.Value));
 				zip.Save(path);
 			}
 			return path;
