@@ -776,6 +776,9 @@ namespace epubfilereader
 				mywebBrowser1.TabStop = false;
 
 				mywebBrowser1.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(execWeb_DocumentCompleted);
+
+				while (!mywebBrowser1.IsDisposed)
+					Application.DoEvents();
 			}
 			catch{}
 		}
@@ -1393,6 +1396,8 @@ namespace epubfilereader
 
 			if (treeView1.SelectedNode.PrevNode != null)
 				treeView1.SelectedNode = treeView1.SelectedNode.PrevNode;
+			else if ((treeView1.SelectedNode.Parent != null) && (treeView1.SelectedNode.Parent.Name != ""))
+				treeView1.SelectedNode = treeView1.SelectedNode.Parent;
 
 			treeView1_AfterSelect(null,null);
 		}
@@ -1510,6 +1515,7 @@ namespace epubfilereader
 				if (File.Exists(exeFilePath))
 				{
 					System.IO.StreamReader myFile = new System.IO.StreamReader(exeFilePath);
+					myFile.Peek();
 					encoding = myFile.CurrentEncoding;
 					myFile.Close();
 				}
@@ -1749,7 +1755,14 @@ namespace epubfilereader
 			if (!(sender is WebBrowser))
 				return;
 			
-			((WebBrowser)sender).ShowSaveAsDialog();
+			try
+			{
+				((WebBrowser)sender).ShowSaveAsDialog();
+			}
+			finally
+			{
+				BeginInvoke(new MethodInvoker(((WebBrowser)sender).Dispose));
+			}
 		}
 
 		private void loadEpub()
@@ -1763,7 +1776,11 @@ namespace epubfilereader
 
 			XmlDocument containerdoc = new XmlDocument();
 			containerdoc.XmlResolver = null;
-			containerdoc.Load(containerfile);
+			try
+			{
+				containerdoc.Load(containerfile);
+			}
+			catch{return;}
 
 			List<string> listopffile = new List<string>();
 			XmlNodeList rootfileNodes = containerdoc.GetElementsByTagName("rootfile");

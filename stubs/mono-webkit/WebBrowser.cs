@@ -2,6 +2,7 @@
 //	Mono loads it as the "webkit" engine (MONO_BROWSER_ENGINE=webkit, this assembly on MONO_PATH).
 //	It is no browser and paints nothing: it reads a file: page, decodes it, parses it with
 //	HtmlAgilityPack and raises the load events, so that the reader's own code runs.
+//	As an engine does, it reads the page after Go or Reload has returned, when the load's events run.
 //	Each page it loads and each ScrollIntoView is written as one line to standard error.
 //	Members that nothing calls throw NotSupportedException.
 
@@ -49,11 +50,11 @@ namespace Mono.WebKit
 			if (!Uri.TryCreate(url, UriKind.Absolute, out uri))
 				return;
 
-			document.Load(url, false);
-
 			int navigation = ++navigations;
 			context.Post(delegate
 			{
+				if (navigation == navigations)
+					document.Load(url, false);
 				if (navigation == navigations && LoadStarted != null)
 					LoadStarted(this, new LoadStartedEventArgs(url, ""));
 				if (navigation == navigations && LoadCommited != null)
@@ -70,11 +71,11 @@ namespace Mono.WebKit
 			if (document.Url == null)
 				return;
 
-			document.Load(document.Url, true);
-
 			int navigation = navigations;
 			context.Post(delegate
 			{
+				if (navigation == navigations)
+					document.Load(document.Url, true);
 				if (navigation == navigations && LoadFinished != null)
 					LoadFinished(this, new LoadFinishedEventArgs(document.Url));
 			}, null);
@@ -156,8 +157,8 @@ namespace Mono.WebKit
 			}
 			url = pageurl;
 
-			Console.Error.WriteLine("mono-webkit: loaded {0} ({1}, {2} elements)", url, charset.WebName,
-				html.DocumentNode.Descendants().Count(n => n.NodeType == HtmlNodeType.Element));
+			Console.Error.WriteLine("mono-webkit: loaded {0} ({1}, {2} elements, {3} bytes)", url, charset.WebName,
+				html.DocumentNode.Descendants().Count(n => n.NodeType == HtmlNodeType.Element), data.Length);
 		}
 
 		private static Encoding Detect(byte[] data)

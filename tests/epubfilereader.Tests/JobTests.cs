@@ -211,6 +211,29 @@ namespace epubfilereader.Tests
 			});
 		}
 
+		//	Save As saves the cover as the book holds it, not as it was sized for the window, which comes back
+		//	after. Mono has no save dialog: the page that the hidden browser would save from is checked.
+		[Fact]
+		public void SaveAsOnTheSizedCoverLoadsTheBooksOwnCover()
+		{
+			var files = Book.Files();
+			string cover = "<html><body><svg width=\"100%\" height=\"100%\" viewBox=\"0 0 600 800\"><image/></svg></body></html>";
+			files["OEBPS/cover.html"] = cover;
+			Reader.Run(() =>
+			{
+				using (Reader reader = new Reader(Book.Make(files)))
+				{
+					string file = reader.Get<string>("ftempfile") + "/OEBPS/cover.html";
+					Assert.Contains("width:600px;height:800px;", File.ReadAllText(file));
+					reader.Call("menuItemSaveAs_Click", null, EventArgs.Empty);
+					Assert.Matches("loaded .*/cover.html \\(utf-8, 4 elements, " + (System.Text.Encoding.UTF8.GetPreamble().Length + cover.Length) + " bytes\\)\\s*$", reader.Log);
+					Assert.Contains("width:600px;height:800px;", File.ReadAllText(file));
+					Assert.Equal(reader.Page("cover.html"), reader.Url);
+					Assert.Empty(reader.Dialogs);
+				}
+			});
+		}
+
 		[Fact]
 		public void FindAndAboutShowTheirMessages()
 		{
